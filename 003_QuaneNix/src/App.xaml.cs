@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace QuaneNix;
+
+public partial class App : Application
+{
+}
