@@ -544,7 +544,7 @@ namespace JalteVex
             {
                 var desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 var mainExe = Path.Combine(targetDir, "QuaneNix.exe");
-                var updaterExe = Path.Combine(targetDir, "BrabeNex.exe");
+                var updaterExe = Path.Combine(targetDir, "BRAVANIA_Guncelle.exe");
 
                 if (File.Exists(mainExe)) CreateShortcut(Path.Combine(desktopPath, "BRAVANIA ENCODER.lnk"), mainExe, targetDir, "BRAVANIA ENCODER - Radyo Canlı Yayın ve RTÜK Kayıt Sistemi");
                 if (File.Exists(updaterExe)) CreateShortcut(Path.Combine(desktopPath, "BRAVANIA ENCODER Güncelle.lnk"), updaterExe, targetDir, "BRAVANIA ENCODER - Otomatik Güncelleme Aracı");

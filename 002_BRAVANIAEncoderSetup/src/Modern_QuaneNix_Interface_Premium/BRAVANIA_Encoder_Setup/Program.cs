@@ -186,7 +186,7 @@ namespace BRAVANIASetup
             }
             catch
             {
-                string oldPath = fullPath + ".old_" + Environment.TickCount64;
+                string oldPath = fullPath + ".old_" + DateTime.Now.Ticks;
                 try
                 {
                     if (File.Exists(oldPath)) File.Delete(oldPath);
@@ -277,7 +277,7 @@ namespace BRAVANIASetup
                         int pct = 10 + (int)(current * 80.0 / totalEntries);
                         this.Invoke(() =>
                         {
-                            _progressBar.Value = Math.Clamp(pct, 10, 90);
+                            _progressBar.Value = Math.Min(Math.Max(pct, 10), 90);
                             _lblStatus.Text = $"Dosyalar kuruluyor ({current}/{totalEntries}): {entry.Name}";
                         });
                     }
