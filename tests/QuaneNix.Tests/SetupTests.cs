@@ -31,4 +31,34 @@ public class SetupTests
             Directory.Delete(Path.GetDirectoryName(dir)!, true);
         }
     }
+
+    [Fact]
+    public void WizardInstallsIntoItsDefaultFolderWhenInstallIsClicked()
+    {
+        string home = Directory.CreateTempSubdirectory("bravania-wizard-").FullName;
+        try
+        {
+            // The wizard in a virtual X display: click KURULUMU BAŞLAT, wait for the completion message, list the windows
+            string script = "mono \"$0\" & " +
+                "xdotool mousemove --window $(timeout 30 xdotool search --sync --name 'KURULUMU BA.*LAT$') 90 19 click 1; " +
+                "for i in $(seq 100); do xwininfo -root -tree | grep -q 'Kurulumu Tamamland' && break; sleep 0.2; done; " +
+                "xwininfo -root -tree; kill $!";
+            var psi = new ProcessStartInfo("xvfb-run") { UseShellExecute = false, RedirectStandardOutput = true };
+            foreach (var arg in new[] { "-a", "sh", "-c", script, SetupExe }) psi.ArgumentList.Add(arg);
+            psi.Environment["HOME"] = home;
+            psi.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+            using var run = Process.Start(psi)!;
+            string windows = run.StandardOutput.ReadToEnd();
+            Assert.True(run.WaitForExit(60_000));
+
+            Assert.Contains("BRAVANIA ENCODER Kurulumu Tamamlandı", windows);
+            string dir = Path.Combine(home, "data", "Programs", "BRAVANIA Encoder");
+            Assert.True(File.Exists(Path.Combine(dir, "QuaneNix.exe")));
+            Assert.True(File.Exists(Path.Combine(dir, "BRAVANIA_Guncelle.exe")));
+        }
+        finally
+        {
+            Directory.Delete(home, true);
+        }
+    }
 }
