@@ -4,6 +4,7 @@ using Xunit;
 
 namespace QuaneNix.Tests;
 
+[Collection("BASS")] // BASS_Free of a disposed engine frees every handle
 public class BroadcastEngineTests
 {
     [Fact]

@@ -25,7 +25,12 @@ public sealed class IcecastServer : IDisposable
         Port = FindFreePortPair();
         bool root = Environment.UserName == "root";
         Directory.CreateDirectory(Path.Combine(_dir, "log"));
-        if (root) File.SetUnixFileMode(Path.Combine(_dir, "log"), (UnixFileMode)0x1FF);
+        if (root && OperatingSystem.IsLinux())
+        {
+            // icecast2 drops to nobody before it opens its logs
+            File.SetUnixFileMode(_dir, (UnixFileMode)0x1ED);
+            File.SetUnixFileMode(Path.Combine(_dir, "log"), (UnixFileMode)0x1FF);
+        }
         File.WriteAllText(Path.Combine(_dir, "icecast.xml"), $"""
             <icecast>
               <limits><clients>50</clients><sources>10</sources><source-timeout>10</source-timeout><burst-on-connect>1</burst-on-connect></limits>
@@ -35,6 +40,7 @@ public sealed class IcecastServer : IDisposable
               </authentication>
               <hostname>127.0.0.1</hostname>
               <listen-socket><port>{Port}</port><bind-address>127.0.0.1</bind-address><shoutcast-mount>{ShoutcastMount}</shoutcast-mount></listen-socket>
+              <mount type="default"><charset>UTF-8</charset></mount>
               <fileserve>1</fileserve>
               <paths>
                 <basedir>/usr/share/icecast2</basedir>

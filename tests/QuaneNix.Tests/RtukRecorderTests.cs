@@ -4,6 +4,7 @@ using Xunit;
 
 namespace QuaneNix.Tests;
 
+[Collection("BASS")] // BASS_Free of a disposed engine frees every handle
 public class RtukRecorderTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("rtuk-").FullName;

@@ -7,6 +7,7 @@ using static QuaneNix.Tests.IcecastServer;
 namespace QuaneNix.Tests;
 
 /// <summary>Encoder slots streaming the engine's test tone to a real Icecast 2 server, through the BASS stand-in.</summary>
+[Collection("BASS")] // BASS_Free of a disposed engine frees every handle
 public class StreamingTests : IClassFixture<IcecastServer>
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
@@ -41,7 +42,7 @@ public class StreamingTests : IClassFixture<IcecastServer>
     private byte[] Listen(string mount, int bytes, out string contentType)
     {
         using var client = new HttpClient { Timeout = Timeout };
-        using var response = client.GetAsync(_server.Url(mount), HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
+        using var response = client.Send(new HttpRequestMessage(HttpMethod.Get, _server.Url(mount)), HttpCompletionOption.ResponseHeadersRead);
         contentType = response.Content.Headers.ContentType?.MediaType ?? "";
         return ReadBytes(response.Content.ReadAsStream(), bytes);
     }
@@ -92,7 +93,7 @@ public class StreamingTests : IClassFixture<IcecastServer>
         WaitForState(slot, EncoderConnectionState.Connected);
 
         using var client = new HttpClient { Timeout = Timeout };
-        using var response = client.GetAsync(_server.Url("/bravania-mp3"), HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
+        using var response = client.Send(new HttpRequestMessage(HttpMethod.Get, _server.Url("/bravania-mp3")), HttpCompletionOption.ResponseHeadersRead);
         Assert.Equal("audio/mpeg", response.Content.Headers.ContentType?.MediaType);
         using var listener = response.Content.ReadAsStream();
         Assert.True(HasMp3Frames(ReadBytes(listener, 16384)));
