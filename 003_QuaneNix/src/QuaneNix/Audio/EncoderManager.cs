@@ -90,36 +90,30 @@ public sealed class EncoderSlotInstance : IDisposable
         string? error = null;
 
         uint stream = BassNative.BASS_StreamCreate((uint)cfg.SampleRate, (uint)channels, DecodeFloatStreamFlags, BassNative.STREAMPROC_DUMMY, IntPtr.Zero);
-        if (stream == 0)
+        if (stream != 0)
+        {
+            // Shoutcast v1: the encoder hands its bytes to the streamer, which speaks the protocol itself; otherwise BASS casts
+            BassNative.EncodeProc? proc = cfg.ServerType == "ShoutcastV1" ? _encodeProc : null;
+            encoder = isAac
+                ? BassNative.BASS_Encode_AAC_Start(stream, options, 0, proc!, IntPtr.Zero)
+                : BassNative.BASS_Encode_MP3_Start(stream, options, 0, proc!, IntPtr.Zero);
+        }
+
+        if (encoder == 0)
         {
             error = BassNative.GetTurkishErrorMessage(BassNative.BASS_ErrorGetCode());
         }
         else if (cfg.ServerType == "ShoutcastV1")
         {
-            // The encoder hands its bytes to the streamer, which speaks the Shoutcast v1 protocol itself
-            encoder = isAac
-                ? BassNative.BASS_Encode_AAC_Start(stream, options, 0, _encodeProc, IntPtr.Zero)
-                : BassNative.BASS_Encode_MP3_Start(stream, options, 0, _encodeProc, IntPtr.Zero);
-            if (encoder == 0)
+            streamer = new ShoutcastV1Streamer(cfg, isAac);
+            streamer.Disconnected += _ => _connectionLost = true;
+            if (!streamer.ConnectAsync().GetAwaiter().GetResult())
             {
-                error = BassNative.GetTurkishErrorMessage(BassNative.BASS_ErrorGetCode());
-            }
-            else
-            {
-                streamer = new ShoutcastV1Streamer(cfg, isAac);
-                streamer.Disconnected += _ => _connectionLost = true;
-                if (!streamer.ConnectAsync().GetAwaiter().GetResult())
-                {
-                    error = "Shoutcast v1 sunucusu bağlantıyı kabul etmedi (IP, Port veya Şifre hatalı)";
-                }
+                error = "Shoutcast v1 sunucusu bağlantıyı kabul etmedi (IP, Port veya Şifre hatalı)";
             }
         }
         else
         {
-            encoder = isAac
-                ? BassNative.BASS_Encode_AAC_Start(stream, options, 0, IntPtr.Zero, IntPtr.Zero)
-                : BassNative.BASS_Encode_MP3_Start(stream, options, 0, IntPtr.Zero, IntPtr.Zero);
-
             string server, pass;
             if (cfg.ServerType == "ShoutcastV2")
             {
@@ -134,7 +128,7 @@ public sealed class EncoderSlotInstance : IDisposable
             }
 
             uint flags = (cfg.UseSsl ? BassNative.BASS_ENCODE_CAST_SSL : 0) | (cfg.IsPublic ? BassNative.BASS_ENCODE_CAST_PUBLIC : 0);
-            if (encoder == 0 || !BassNative.CastInit(encoder, server, pass, isAac ? BassNative.MIME_AAC : BassNative.MIME_MP3,
+            if (!BassNative.CastInit(encoder, server, pass, isAac ? BassNative.MIME_AAC : BassNative.MIME_MP3,
                     cfg.StationName, cfg.StationUrl, cfg.StationGenre, cfg.StationDescription, "", (uint)bitrate, flags))
             {
                 error = BassNative.GetTurkishErrorMessage(BassNative.BASS_ErrorGetCode());
