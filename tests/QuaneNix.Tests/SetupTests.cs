@@ -25,6 +25,9 @@ public class SetupTests
             Assert.True(File.Exists(Path.Combine(dir, "QuaneNix.dll")));
             Assert.True(File.Exists(Path.Combine(dir, "BRAVANIA_Guncelle.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "NAudio.Wasapi.dll")));
+            // Published self-contained: the .NET runtime comes along
+            Assert.True(File.Exists(Path.Combine(dir, "hostfxr.dll")));
+            Assert.True(File.Exists(Path.Combine(dir, "PresentationFramework.dll")));
         }
         finally
         {
