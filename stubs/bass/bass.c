@@ -5,11 +5,13 @@
  * It is not BASS: it implements only the functions this project calls (see
  * Audio/BassNative.cs), written from those callers. The real work is done by
  * libmp3lame (MP3), libavcodec's native "aac" encoder (AAC-LC, framed as ADTS
- * here) and plain TCP sockets (Icecast 2 SOURCE/PUT, Shoutcast v1-protocol
- * sources, admin metadata updates). No SSL.
+ * here) and TCP sockets (Icecast 2 SOURCE/PUT, Shoutcast v1-protocol
+ * sources, admin metadata updates). With BASS_ENCODE_CAST_SSL the cast and its
+ * title updates go over TLS through OpenSSL; the server's certificate is not
+ * checked.
  *
  * Build (in this directory):
- *   gcc -shared -fPIC -O2 -o libbass.so bass.c -lmp3lame -lavcodec -lavutil -lpthread
+ *   gcc -shared -fPIC -O2 -o libbass.so bass.c -lmp3lame -lavcodec -lavutil -lssl -lcrypto -lpthread
  *   for n in bass bassenc bassenc_mp3 bassenc_aac; do ln -sf libbass.so $n.dll.so; done
  * .NET resolves [DllImport("bass.dll")] etc. to <name>.dll.so; all four names
  * point at the one library, so there is a single handle table.
@@ -40,6 +42,8 @@
 #include <libavcodec/avcodec.h>
 #include <libavutil/channel_layout.h>
 #include <libavutil/log.h>
+#include <openssl/ssl.h>
+#include <openssl/err.h>
 
 #define API __attribute__((visibility("default")))
 typedef int BOOL; /* C# bool = 4-byte Win32 BOOL */
@@ -56,7 +60,7 @@ static int fail(int code) { last_error = code; return 0; }
 static int ok(void) { last_error = ERR_OK; return 1; }
 
 typedef struct {              /* where a cast goes */
-    int shout, sid, port;      /* shout: Shoutcast v1 protocol on port+1 */
+    int shout, sid, port, ssl; /* shout: Shoutcast v1 protocol on port+1; ssl: over TLS */
     char host[256], mount[512], user[128], pass[256];
 } Cast;
 
@@ -75,6 +79,7 @@ typedef struct Obj {
     EncodeProc proc; void *user;
     EncodeNotifyProc notify; void *nuser;
     int sock, cast;            /* cast: CastInit succeeded once */
+    SSL *ssl;                  /* the cast's TLS session, or NULL */
     Cast c;
     uint64_t cin, cout, ccast;
     unsigned char obuf[OBUF];
@@ -259,6 +264,30 @@ static int tcp_connect(const char *host, int port, int *err)
     return fd;
 }
 
+static SSL_CTX *tls_ctx;
+static void tls_init(void) { tls_ctx = SSL_CTX_new(TLS_client_method()); } /* verifies no certificate */
+
+/* TLS client session on a connected socket (blocking, with the socket's
+   timeouts). Returns NULL with *err set. */
+static SSL *tls_open(int fd, const char *host, int *err)
+{
+    static pthread_once_t once = PTHREAD_ONCE_INIT;
+    pthread_once(&once, tls_init);
+    *err = tls_ctx ? ERR_FILEOPEN : ERR_SSL;
+    SSL *ssl = tls_ctx ? SSL_new(tls_ctx) : NULL;
+    set_timeout(fd, SO_SNDTIMEO, SEND_MS);
+    ERR_clear_error();
+    if (ssl && SSL_set_fd(ssl, fd) && SSL_set_tlsext_host_name(ssl, host) && SSL_connect(ssl) == 1) return ssl;
+    SSL_free(ssl);
+    return NULL;
+}
+
+static void conn_close(int fd, SSL *ssl)
+{
+    SSL_free(ssl);
+    close(fd);
+}
+
 static long now_ms(void)
 {
     struct timespec t;
@@ -267,10 +296,12 @@ static long now_ms(void)
 }
 
 /* Send everything within SEND_MS in total, or fail (a stalled server counts
-   as a dropped connection). */
-static int send_all(int fd, const void *buf, size_t n)
+   as a dropped connection). Over TLS the socket's send timeout bounds it
+   (the .NET runtime ignores SIGPIPE). */
+static int send_all(int fd, SSL *ssl, const void *buf, size_t n)
 {
     const char *p = buf;
+    if (ssl) return ERR_clear_error(), SSL_write(ssl, buf, (int)n) == (int)n ? 0 : -1;
     long deadline = now_ms() + SEND_MS;
     while (n > 0) {
         ssize_t r = send(fd, p, n, MSG_NOSIGNAL | MSG_DONTWAIT);
@@ -287,13 +318,13 @@ static int send_all(int fd, const void *buf, size_t n)
 /* Receive into buf (NUL-terminated) until term appears (term NULL: until the
    peer closes), buf is full, or the receive timeout. Returns bytes read, or -1
    on timeout/error with nothing read. */
-static int recv_until(int fd, char *buf, int max, const char *term)
+static int recv_until(int fd, SSL *ssl, char *buf, int max, const char *term)
 {
     int n = 0;
     buf[0] = 0;
     while (n < max - 1 && !(term && strstr(buf, term))) {
-        ssize_t r = recv(fd, buf + n, (size_t)(max - 1 - n), 0);
-        if (r < 0 && errno == EINTR) continue;
+        ssize_t r = ssl ? SSL_read(ssl, buf + n, max - 1 - n) : recv(fd, buf + n, (size_t)(max - 1 - n), 0);
+        if (r < 0 && !ssl && errno == EINTR) continue;
         if (r <= 0) return (r < 0 && n == 0) ? -1 : n;
         n += (int)r;
         buf[n] = 0;
@@ -302,22 +333,32 @@ static int recv_until(int fd, char *buf, int max, const char *term)
 }
 
 /* Non-blocking check that the peer is still there; discards anything it sent. */
-static int peer_alive(int fd)
+static int peer_alive(int fd, SSL *ssl)
 {
     struct pollfd p = { fd, POLLIN, 0 };
     char junk[512];
     if (poll(&p, 1, 0) <= 0) return 1;
     if (p.revents & (POLLERR | POLLNVAL)) return 0;
+    if (ssl) { /* read it through TLS without blocking */
+        int fl = fcntl(fd, F_GETFL);
+        fcntl(fd, F_SETFL, fl | O_NONBLOCK);
+        ERR_clear_error();
+        int r = SSL_read(ssl, junk, sizeof junk), e = r > 0 ? SSL_ERROR_NONE : SSL_get_error(ssl, r);
+        fcntl(fd, F_SETFL, fl);
+        return e == SSL_ERROR_NONE || e == SSL_ERROR_WANT_READ || e == SSL_ERROR_WANT_WRITE;
+    }
     ssize_t r = recv(fd, junk, sizeof junk, MSG_DONTWAIT);
     return r > 0 || (r < 0 && (errno == EAGAIN || errno == EINTR));
 }
 
 /* GET path on host:port; returns the HTTP status, or -error code. */
-static int http_get(const char *host, int port, const char *path, const char *auth)
+static int http_get(const char *host, int port, int tls, const char *path, const char *auth)
 {
     int err, code = 0;
     int fd = tcp_connect(host, port, &err);
     if (fd < 0) return -err;
+    SSL *ssl = tls ? tls_open(fd, host, &err) : NULL;
+    if (tls && !ssl) { close(fd); return -err; }
     char *req, buf[1024];
     size_t len;
     FILE *m = open_memstream(&req, &len);
@@ -325,11 +366,11 @@ static int http_get(const char *host, int port, const char *path, const char *au
     if (auth) fprintf(m, "Authorization: Basic %s\r\n", auth);
     fputs("\r\n", m);
     fclose(m);
-    if (send_all(fd, req, len) == 0 && recv_until(fd, buf, sizeof buf, "\r\n") > 0)
+    if (send_all(fd, ssl, req, len) == 0 && recv_until(fd, ssl, buf, sizeof buf, "\r\n") > 0)
         sscanf(buf, "HTTP/%*s %d", &code);
     else code = -ERR_TIMEOUT;
     free(req);
-    close(fd);
+    conn_close(fd, ssl);
     return code;
 }
 
@@ -343,10 +384,10 @@ static void emit(Obj *e, const unsigned char *b, int n)
     if (e->fp) fwrite(b, 1, (size_t)n, e->fp);
     if (e->proc) e->proc(e->h, e->chan, b, (uint32_t)n, e->user);
     if (e->sock >= 0) {
-        if (send_all(e->sock, b, (size_t)n) == 0 && peer_alive(e->sock)) e->ccast += (uint64_t)n;
+        if (send_all(e->sock, e->ssl, b, (size_t)n) == 0 && peer_alive(e->sock, e->ssl)) e->ccast += (uint64_t)n;
         else { /* connection dropped, refused further data, or stalled */
-            close(e->sock);
-            e->sock = -1;
+            conn_close(e->sock, e->ssl);
+            e->sock = -1; e->ssl = NULL;
             __atomic_store_n(&e->dead, 1, __ATOMIC_RELAXED);
             e->notify_due = 1;
         }
@@ -432,8 +473,8 @@ static void stop_enc(Obj *e)
             if (e->fp) lame_mp3_tags_fid(e->lame, e->fp); /* rewrite the Info frame */
         }
         if (e->fp) fclose(e->fp);
-        if (e->sock >= 0) close(e->sock);
-        e->fp = NULL; e->sock = -1;
+        if (e->sock >= 0) conn_close(e->sock, e->ssl);
+        e->fp = NULL; e->sock = -1; e->ssl = NULL;
         free_codec(e);
         __atomic_store_n(&e->stopped, 1, __ATOMIC_RELAXED);
     }
@@ -662,14 +703,14 @@ API uint64_t BASS_Encode_GetCount(uint32_t handle, uint32_t count)
 /* After the Shoutcast headers a server says nothing if it accepts; Icecast's
    compat port answers at once with an HTTP error (e.g. 403 "Mountpoint in
    use") and closes. Wait up to 500 ms of silence for such an answer. */
-static int shout_verdict(int fd)
+static int shout_verdict(int fd, SSL *ssl)
 {
     char buf[1024];
     int n = 0, closed = 0;
     struct pollfd p = { fd, POLLIN, 0 };
     buf[0] = 0;
     while (!closed && n < (int)sizeof buf - 1 && poll(&p, 1, 500) == 1) {
-        ssize_t r = recv(fd, buf + n, sizeof buf - 1 - (size_t)n, 0);
+        ssize_t r = ssl ? SSL_read(ssl, buf + n, (int)sizeof buf - 1 - n) : recv(fd, buf + n, sizeof buf - 1 - (size_t)n, 0);
         if (r <= 0) closed = 1; else { n += (int)r; buf[n] = 0; }
     }
     if (strcasestr(buf, "in use")) return ERR_BUSY;
@@ -712,7 +753,6 @@ API BOOL BASS_Encode_CastInit(uint32_t handle, const char *server, const char *p
     int err;
     Cast c;
     memset(&c, 0, sizeof c);
-    if (flags & CAST_SSL) return fail(ERR_SSL);
     if (!server || !parse_server(server, &c)) return fail(ERR_ILLPARAM);
     Obj *e = find(handle, 1);
     if (!e) return fail(ERR_HANDLE);
@@ -727,8 +767,11 @@ API BOOL BASS_Encode_CastInit(uint32_t handle, const char *server, const char *p
         pw = sep + 1;
     } else strcpy(c.user, "source");
     snprintf(c.pass, sizeof c.pass, "%s", pw);
+    c.ssl = (flags & CAST_SSL) != 0;
 
     int fd = tcp_connect(c.host, c.port + c.shout, &err);
+    SSL *ssl = fd >= 0 && c.ssl ? tls_open(fd, c.host, &err) : NULL;
+    if (fd >= 0 && c.ssl && !ssl) { close(fd); fd = -1; }
     if (fd < 0) { put(e); return fail(err); }
     err = 0;
     char *req, buf[2048];
@@ -758,20 +801,20 @@ API BOOL BASS_Encode_CastInit(uint32_t handle, const char *server, const char *p
 
     if (!c.shout) {
         int code = 0;
-        if (send_all(fd, req, len) < 0 || recv_until(fd, buf, sizeof buf, "\r\n\r\n") <= 0) err = ERR_TIMEOUT;
+        if (send_all(fd, ssl, req, len) < 0 || recv_until(fd, ssl, buf, sizeof buf, "\r\n\r\n") <= 0) err = ERR_TIMEOUT;
         else if (sscanf(buf, "HTTP/%*s %d", &code) != 1 || code < 200 || code > 299) {
             int n = (int)strlen(buf);
-            recv_until(fd, buf + n, (int)sizeof buf - n, NULL); /* the body may say why */
+            recv_until(fd, ssl, buf + n, (int)sizeof buf - n, NULL); /* the body may say why */
             err = code == 403 && strcasestr(buf, "in use") ? ERR_BUSY : ERR_CAST_DENIED;
         }
     } else {
         char line[300];
         snprintf(line, sizeof line, c.sid > 1 ? "%s:#%d\r\n" : "%s\r\n", c.pass, c.sid);
-        int n = send_all(fd, line, strlen(line)) < 0 ? -1 : recv_until(fd, buf, sizeof buf, "\n");
+        int n = send_all(fd, ssl, line, strlen(line)) < 0 ? -1 : recv_until(fd, ssl, buf, sizeof buf, "\n");
         if (n < 0) err = ERR_TIMEOUT;
         else if (strncmp(buf, "OK", 2) != 0) err = ERR_CAST_DENIED;
-        else if (send_all(fd, req, len) < 0) err = ERR_FILEOPEN;
-        else err = shout_verdict(fd);
+        else if (send_all(fd, ssl, req, len) < 0) err = ERR_FILEOPEN;
+        else err = shout_verdict(fd, ssl);
     }
     free(req);
     if (!err) {
@@ -779,13 +822,13 @@ API BOOL BASS_Encode_CastInit(uint32_t handle, const char *server, const char *p
         if (e->stopped) err = ERR_HANDLE;
         else if (e->sock >= 0) err = ERR_ALREADY;
         else {
-            e->sock = fd; e->cast = 1; e->c = c;
+            e->sock = fd; e->ssl = ssl; e->cast = 1; e->c = c;
             __atomic_store_n(&e->dead, 0, __ATOMIC_RELAXED); /* a dead cast may be re-initialised */
         }
         pthread_mutex_unlock(&e->m);
     }
     put(e);
-    if (err) { close(fd); return fail(err); }
+    if (err) { conn_close(fd, ssl); return fail(err); }
     return ok();
 }
 
@@ -817,7 +860,7 @@ API BOOL BASS_Encode_CastSetTitle(uint32_t handle, const char *title, const char
         fprintf(m, "&sid=%d", c.sid);
     }
     fclose(m);
-    int code = http_get(c.host, c.port, path, c.shout ? NULL : auth);
+    int code = http_get(c.host, c.port, c.ssl, path, c.shout ? NULL : auth);
     free(path);
     if (code < 0) return fail(-code);
     if (code < 200 || code > 299) return fail(code == 401 || code == 403 ? ERR_CAST_DENIED : ERR_ILLPARAM);

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Xunit;
 
@@ -8,7 +10,7 @@ namespace QuaneNix.Tests;
 
 /// <summary>
 /// Debian's icecast2 on loopback, with a config of the tests: port P for HTTP and Icecast sources,
-/// P+1 for Shoutcast sources (its shoutcast-mount).
+/// P+1 for Shoutcast sources (its shoutcast-mount), and an SSL port with a self-signed certificate.
 /// </summary>
 public sealed class IcecastServer : IDisposable
 {
@@ -19,10 +21,12 @@ public sealed class IcecastServer : IDisposable
     private Process? _process;
 
     public int Port { get; }
+    public int SslPort { get; }
 
     public IcecastServer()
     {
         Port = FindFreePortPair();
+        SslPort = FindFreePortPair();
         bool root = Environment.UserName == "root";
         Directory.CreateDirectory(Path.Combine(_dir, "log"));
         if (root && OperatingSystem.IsLinux())
@@ -31,6 +35,10 @@ public sealed class IcecastServer : IDisposable
             File.SetUnixFileMode(_dir, (UnixFileMode)0x1ED);
             File.SetUnixFileMode(Path.Combine(_dir, "log"), (UnixFileMode)0x1FF);
         }
+        using (var key = RSA.Create(2048))
+        using (var cert = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                   .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+            File.WriteAllText(Path.Combine(_dir, "icecast.pem"), cert.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem() + "\n");
         File.WriteAllText(Path.Combine(_dir, "icecast.xml"), $"""
             <icecast>
               <limits><clients>50</clients><sources>10</sources><source-timeout>10</source-timeout><burst-on-connect>1</burst-on-connect></limits>
@@ -40,6 +48,7 @@ public sealed class IcecastServer : IDisposable
               </authentication>
               <hostname>127.0.0.1</hostname>
               <listen-socket><port>{Port}</port><bind-address>127.0.0.1</bind-address><shoutcast-mount>{ShoutcastMount}</shoutcast-mount></listen-socket>
+              <listen-socket><port>{SslPort}</port><bind-address>127.0.0.1</bind-address><ssl>1</ssl></listen-socket>
               <mount type="default"><charset>UTF-8</charset></mount>
               <fileserve>1</fileserve>
               <paths>
@@ -47,6 +56,7 @@ public sealed class IcecastServer : IDisposable
                 <logdir>{_dir}/log</logdir>
                 <webroot>/usr/share/icecast2/web</webroot>
                 <adminroot>/usr/share/icecast2/admin</adminroot>
+                <ssl-certificate>{_dir}/icecast.pem</ssl-certificate>
               </paths>
               <logging><accesslog>access.log</accesslog><errorlog>error.log</errorlog><loglevel>3</loglevel></logging>
               <security><chroot>0</chroot>{(root ? "<changeowner><user>nobody</user><group>nogroup</group></changeowner>" : "")}</security>

@@ -123,6 +123,19 @@ public class StreamingTests : IClassFixture<IcecastServer>
     }
 
     [Fact]
+    public void IcecastOverSslStreamsAndTakesTitles()
+    {
+        using var engine = StartEngine(s => { s.Mountpoint = "/bravania-ssl"; s.Port = _server.SslPort; s.UseSsl = true; });
+        var slot = engine.Slots[0];
+        WaitForState(slot, EncoderConnectionState.Connected);
+
+        Assert.True(HasMp3Frames(Listen("/bravania-ssl", 16384, out _)));
+
+        slot.SendCustomTitleNow("Güvenli Yayın");
+        WaitUntil(() => TitleOf("/bravania-ssl") == "Güvenli Yayın", Timeout, "the title did not reach the server over SSL");
+    }
+
+    [Fact]
     public void ShoutcastV1FollowsTheNowPlayingFile()
     {
         string nowPlaying = Path.GetTempFileName();
