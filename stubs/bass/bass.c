@@ -282,6 +282,16 @@ static SSL *tls_open(int fd, const char *host, int *err)
     return NULL;
 }
 
+/* tcp_connect, with a TLS session on top when tls is set. Returns the fd and
+   *ssl (NULL without TLS), or -1 with *err set. */
+static int conn_open(const char *host, int port, int tls, SSL **ssl, int *err)
+{
+    int fd = tcp_connect(host, port, err);
+    *ssl = fd >= 0 && tls ? tls_open(fd, host, err) : NULL;
+    if (fd >= 0 && tls && !*ssl) { close(fd); fd = -1; }
+    return fd;
+}
+
 static void conn_close(int fd, SSL *ssl)
 {
     SSL_free(ssl);
@@ -355,10 +365,9 @@ static int peer_alive(int fd, SSL *ssl)
 static int http_get(const char *host, int port, int tls, const char *path, const char *auth)
 {
     int err, code = 0;
-    int fd = tcp_connect(host, port, &err);
+    SSL *ssl;
+    int fd = conn_open(host, port, tls, &ssl, &err);
     if (fd < 0) return -err;
-    SSL *ssl = tls ? tls_open(fd, host, &err) : NULL;
-    if (tls && !ssl) { close(fd); return -err; }
     char *req, buf[1024];
     size_t len;
     FILE *m = open_memstream(&req, &len);
@@ -769,9 +778,8 @@ API BOOL BASS_Encode_CastInit(uint32_t handle, const char *server, const char *p
     snprintf(c.pass, sizeof c.pass, "%s", pw);
     c.ssl = (flags & CAST_SSL) != 0;
 
-    int fd = tcp_connect(c.host, c.port + c.shout, &err);
-    SSL *ssl = fd >= 0 && c.ssl ? tls_open(fd, c.host, &err) : NULL;
-    if (fd >= 0 && c.ssl && !ssl) { close(fd); fd = -1; }
+    SSL *ssl;
+    int fd = conn_open(c.host, c.port + c.shout, c.ssl, &ssl, &err);
     if (fd < 0) { put(e); return fail(err); }
     err = 0;
     char *req, buf[2048];

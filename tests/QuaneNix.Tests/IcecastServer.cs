@@ -26,7 +26,7 @@ public sealed class IcecastServer : IDisposable
     public IcecastServer()
     {
         Port = FindFreePortPair();
-        SslPort = FindFreePortPair();
+        do SslPort = FindFreePortPair(); while (SslPort == Port || SslPort == Port + 1);
         bool root = Environment.UserName == "root";
         Directory.CreateDirectory(Path.Combine(_dir, "log"));
         if (root && OperatingSystem.IsLinux())
