@@ -15,11 +15,7 @@ public class SetupTests
         string dir = Path.Combine(Directory.CreateTempSubdirectory("bravania-setup-").FullName, "BRAVANIA Encoder");
         try
         {
-            var psi = new ProcessStartInfo("mono") { UseShellExecute = false };
-            foreach (var arg in new[] { SetupExe, "--silent", "--dir", dir }) psi.ArgumentList.Add(arg);
-            using var setup = Process.Start(psi)!;
-            Assert.True(setup.WaitForExit(60_000));
-            Assert.Equal(0, setup.ExitCode);
+            Assert.Equal(0, RunSilentInstall(dir));
 
             Assert.True(File.Exists(Path.Combine(dir, "QuaneNix.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "QuaneNix.dll")));
@@ -28,11 +24,23 @@ public class SetupTests
             // Published self-contained: the .NET runtime comes along
             Assert.True(File.Exists(Path.Combine(dir, "hostfxr.dll")));
             Assert.True(File.Exists(Path.Combine(dir, "PresentationFramework.dll")));
+
+            // A folder that cannot be made (a file stands in its path): the failure reaches the caller (the updater)
+            Assert.NotEqual(0, RunSilentInstall(Path.Combine(dir, "QuaneNix.exe", "sub")));
         }
         finally
         {
             Directory.Delete(Path.GetDirectoryName(dir)!, true);
         }
+    }
+
+    private static int RunSilentInstall(string dir)
+    {
+        var psi = new ProcessStartInfo("mono") { UseShellExecute = false };
+        foreach (var arg in new[] { SetupExe, "--silent", "--dir", dir }) psi.ArgumentList.Add(arg);
+        using var setup = Process.Start(psi)!;
+        Assert.True(setup.WaitForExit(60_000));
+        return setup.ExitCode;
     }
 
     [Fact]

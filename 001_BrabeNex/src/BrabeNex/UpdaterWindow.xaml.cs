@@ -340,7 +340,8 @@ namespace JalteVex
                         psi.ArgumentList.Add("--dir");
                         psi.ArgumentList.Add(_targetDir);
                         using var p = Process.Start(psi);
-                        p?.WaitForExit(60000);
+                        if (p == null || !p.WaitForExit(60000)) throw new Exception("Kurulum paketi 60 saniye içinde tamamlanmadı.");
+                        if (p.ExitCode != 0) throw new Exception($"Kurulum paketi hata koduyla sonlandı ({p.ExitCode}).");
                     });
                 }
 
@@ -483,7 +484,9 @@ namespace JalteVex
                     current++;
                     if (string.IsNullOrEmpty(entry.Name)) continue;
 
-                    string destPath = Path.Combine(targetDir, entry.FullName);
+                    string destPath = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
+                    if (!destPath.StartsWith(Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException($"Güncelleme paketindeki dosya hedef klasörün dışına yazılamaz: {entry.FullName}");
                     string? dirName = Path.GetDirectoryName(destPath);
                     if (!string.IsNullOrEmpty(dirName)) Directory.CreateDirectory(dirName);
 
@@ -501,7 +504,7 @@ namespace JalteVex
                             if (File.Exists(destPath)) File.Move(destPath, oldPath);
                             entry.ExtractToFile(destPath, overwrite: true);
                         }
-                        catch { }
+                        catch (Exception ex) { throw new IOException($"{entry.FullName} kurulamadı: {ex.Message}", ex); }
                     }
 
                     double pct = 75.0 + (current * 24.0 / total);

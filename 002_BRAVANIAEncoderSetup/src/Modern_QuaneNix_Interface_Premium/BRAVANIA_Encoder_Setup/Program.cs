@@ -174,8 +174,9 @@ namespace BRAVANIASetup
                     // Masaüstü ve Başlat menüsü kısayollarını da sessiz kurulumda oluştur (v1.4)
                     CreateAppShortcuts(targetDir, true, true);
                 }
+                else Environment.ExitCode = 1;
             }
-            catch { }
+            catch { Environment.ExitCode = 1; }
         }
 
         private static void ExtractEntryNeverLocking(ZipArchiveEntry entry, string fullPath)
@@ -193,7 +194,7 @@ namespace BRAVANIASetup
                     if (File.Exists(fullPath)) File.Move(fullPath, oldPath);
                     entry.ExtractToFile(fullPath, true);
                 }
-                catch { }
+                catch (Exception ex) { throw new IOException(entry.FullName + " kurulamadı: " + ex.Message, ex); }
             }
         }
 
