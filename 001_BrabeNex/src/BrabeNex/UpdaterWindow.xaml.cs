@@ -478,6 +478,7 @@ namespace JalteVex
                 using var archive = ZipFile.OpenRead(zipPath);
                 int total = Math.Max(1, archive.Entries.Count);
                 int current = 0;
+                string targetPrefix = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                 foreach (var entry in archive.Entries)
                 {
@@ -485,7 +486,7 @@ namespace JalteVex
                     if (string.IsNullOrEmpty(entry.Name)) continue;
 
                     string destPath = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
-                    if (!destPath.StartsWith(Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    if (!destPath.StartsWith(targetPrefix, StringComparison.OrdinalIgnoreCase))
                         throw new IOException($"Güncelleme paketindeki dosya hedef klasörün dışına yazılamaz: {entry.FullName}");
                     string? dirName = Path.GetDirectoryName(destPath);
                     if (!string.IsNullOrEmpty(dirName)) Directory.CreateDirectory(dirName);
