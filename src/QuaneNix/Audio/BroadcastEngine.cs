@@ -63,9 +63,9 @@ public sealed class BroadcastEngine : IDisposable
         _config.EnsureValid();
 
         BassNative.BASS_Init(0, 48000, 0, IntPtr.Zero, IntPtr.Zero);
-        BassNative.BASS_SetConfig(16, 12000);
-        BassNative.BASS_SetConfig(66320, 15000);
-        BassNative.BASS_SetConfig(66305, 20000);
+        BassNative.BASS_SetConfig(BassNative.BASS_CONFIG_NET_TIMEOUT, 12000);
+        BassNative.BASS_SetConfig(BassNative.BASS_CONFIG_ENCODE_CAST_TIMEOUT, 15000);
+        BassNative.BASS_SetConfig(BassNative.BASS_CONFIG_ENCODE_QUEUE, 20000);
 
         _smoothedGain = (float)Math.Clamp(_config.Audio.EncoderVolumePercent / 100.0, 0.0, 3.0);
 

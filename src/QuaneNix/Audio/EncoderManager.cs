@@ -22,8 +22,7 @@ public enum EncoderConnectionState
 /// </summary>
 public sealed class EncoderSlotInstance : IDisposable
 {
-    // BASS_STREAM_DECODE | BASS_SAMPLE_FLOAT
-    private const uint DecodeFloatStreamFlags = 0x200100u;
+    private const uint DecodeFloatStreamFlags = BassNative.BASS_STREAM_DECODE | BassNative.BASS_SAMPLE_FLOAT;
     private const int ReconnectDelaySeconds = 5;
     private const int ListenerQueryIntervalSeconds = 5;
 

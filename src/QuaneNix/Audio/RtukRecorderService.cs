@@ -9,10 +9,8 @@ namespace QuaneNix.Audio;
 /// </summary>
 public sealed class RtukRecorderService : IDisposable
 {
-    // BASS_STREAM_DECODE | BASS_SAMPLE_FLOAT
-    private const uint DecodeFloatStreamFlags = 0x200100u;
-    // BASS_UNICODE | BASS_ENCODE_AUTOFREE
-    private const uint UnicodeAutoFreeEncodeFlags = 0x80040000u;
+    private const uint DecodeFloatStreamFlags = BassNative.BASS_STREAM_DECODE | BassNative.BASS_SAMPLE_FLOAT;
+    private const uint UnicodeAutoFreeEncodeFlags = BassNative.BASS_UNICODE | BassNative.BASS_ENCODE_AUTOFREE;
 
     private RtukRecordConfig _config;
     private uint _dummyStream;
