@@ -410,8 +410,8 @@ namespace JalteVex
                             break; // try next URL
                         }
 
-                        var sessionExt = url.Contains(".exe", StringComparison.OrdinalIgnoreCase) ? ".exe" : ".zip";
-                        var filePath = Path.Combine(tempWorkDir, "payload" + sessionExt);
+                        var payloadExt = url.Contains(".exe", StringComparison.OrdinalIgnoreCase) ? ".exe" : ".zip";
+                        var filePath = Path.Combine(tempWorkDir, "payload" + payloadExt);
 
                         var totalBytes = resp.Content.Headers.ContentLength ?? 0;
                         double totalMb = totalBytes > 0 ? totalBytes / 1048576.0 : 0;
@@ -424,7 +424,7 @@ namespace JalteVex
                         int bytesRead;
 
                         var sw = Stopwatch.StartNew();
-                        long lastUiUpdateTick = 0;
+                        long lastUiUpdateMs = 0;
 
                         while ((bytesRead = await srcStream.ReadAsync(buffer)) > 0)
                         {
@@ -432,9 +432,9 @@ namespace JalteVex
                             totalRead += bytesRead;
 
                             long elapsedMs = sw.ElapsedMilliseconds;
-                            if (elapsedMs - lastUiUpdateTick >= 40 || totalRead == totalBytes)
+                            if (elapsedMs - lastUiUpdateMs >= 40 || totalRead == totalBytes)
                             {
-                                lastUiUpdateTick = elapsedMs;
+                                lastUiUpdateMs = elapsedMs;
                                 double downloadedMb = totalRead / 1048576.0;
                                 double speedMbPerSec = elapsedMs > 100 ? downloadedMb / (elapsedMs / 1000.0) : 0;
 

@@ -28,7 +28,7 @@ public sealed class BroadcastEngine : IDisposable
     // Test tonu & ritim üretici state değişkenleri
     private double _testTonePhase1;
     private double _testTonePhase2;
-    private double _testRhythmEnv;
+    private double _testToneTime;
 
     // Endpoint master seviyesini ölçerek yen?den oluşturma ihtiyacı (exception) duymadan dinamik olarak çalışmasını sağlar
     private volatile float _recentLoopbackPeak;
@@ -542,8 +542,8 @@ public sealed class BroadcastEngine : IDisposable
                                 if ((int)session.GetProcessID == selfPid) continue;
                                 float rawPeak = session.AudioMeterInformation.MasterPeakValue;
                                 float atten = session.SimpleAudioVolume.Volume;
-                                float placed = rawPeak * atten;
-                                if (placed > maxOtherPeak) maxOtherPeak = placed;
+                                float sessionPeak = rawPeak * atten;
+                                if (sessionPeak > maxOtherPeak) maxOtherPeak = sessionPeak;
                             }
 
                             float observedPeak = _recentLoopbackPeak;
@@ -583,11 +583,11 @@ public sealed class BroadcastEngine : IDisposable
 
             for (int i = 0; i < frames; i++)
             {
-                _testRhythmEnv += 0.000022675736961451248; 
-                double trem = Math.Exp(-(_testRhythmEnv * 2.1D % 1.0D) * 4.5D) * 0.65D + 0.15D;
+                _testToneTime += 0.000022675736961451248; 
+                double trem = Math.Exp(-(_testToneTime * 2.1D % 1.0D) * 4.5D) * 0.65D + 0.15D;
 
-                double f1 = 110.0 + 110.0 * Math.Sin(_testRhythmEnv * 0.5);
-                double f2 = 220.0 + 55.0 * Math.Cos(_testRhythmEnv * 0.7);
+                double f1 = 110.0 + 110.0 * Math.Sin(_testToneTime * 0.5);
+                double f2 = 220.0 + 55.0 * Math.Cos(_testToneTime * 0.7);
 
                 _testTonePhase1 += 2.0 * Math.PI * f1 / 44100.0;
                 _testTonePhase2 += 2.0 * Math.PI * f2 / 44100.0;

@@ -250,11 +250,11 @@ namespace QuaneNix.Services
 
                     foreach (var sourceItem in src.EnumerateArray())
                     {
-                        var loc = ReadListenersProperty(sourceItem);
-                        if (loc.HasValue)
+                        var sourceListeners = ReadListenersProperty(sourceItem);
+                        if (sourceListeners.HasValue)
                         {
                             hasAnyListenerValue = true;
-                            totalListeners += loc.Value;
+                            totalListeners += sourceListeners.Value;
 
                             if (!string.IsNullOrEmpty(targetMount))
                             {
@@ -263,7 +263,7 @@ namespace QuaneNix.Services
                                     string listenUrl = listenUrlProp.GetString();
                                     if (listenUrl != null && listenUrl.EndsWith(targetMount, StringComparison.OrdinalIgnoreCase))
                                     {
-                                        return loc.Value;
+                                        return sourceListeners.Value;
                                     }
                                 }
                             }

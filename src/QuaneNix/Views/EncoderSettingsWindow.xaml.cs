@@ -218,19 +218,19 @@ public partial class EncoderSettingsWindow : Window
     private void UpdateProtocolFieldHighlights()
     {
         string protocol = GetSelectedTag(CmbServerType, "ShoutcastV2");
-        bool isV2 = protocol == "ShoutcastV2";
-        bool isV3OrBRAVANIA = protocol == "IcecastV2" || protocol == "BRAVANIACast";
-        bool isV1 = protocol == "ShoutcastV1";
+        bool isShoutcastV2 = protocol == "ShoutcastV2";
+        bool isIcecastOrBRAVANIACast = protocol == "IcecastV2" || protocol == "BRAVANIACast";
+        bool isShoutcastV1 = protocol == "ShoutcastV1";
 
         // Stream ID: Sadece Shoutcast V2 için aktif
-        TxtStreamId.IsEnabled = isV2;
-        LblStreamId.Opacity = isV2 ? 1.0 : 0.45;
-        TxtStreamId.Opacity = isV2 ? 1.0 : 0.45;
+        TxtStreamId.IsEnabled = isShoutcastV2;
+        LblStreamId.Opacity = isShoutcastV2 ? 1.0 : 0.45;
+        TxtStreamId.Opacity = isShoutcastV2 ? 1.0 : 0.45;
 
         // Mount Point: Icecast V2 ve BRAVANIACast için aktif
-        TxtMountpoint.IsEnabled = isV3OrBRAVANIA;
-        LblMountpoint.Opacity = isV3OrBRAVANIA ? 1.0 : 0.45;
-        TxtMountpoint.Opacity = isV3OrBRAVANIA ? 1.0 : 0.45;
+        TxtMountpoint.IsEnabled = isIcecastOrBRAVANIACast;
+        LblMountpoint.Opacity = isIcecastOrBRAVANIACast ? 1.0 : 0.45;
+        TxtMountpoint.Opacity = isIcecastOrBRAVANIACast ? 1.0 : 0.45;
 
         if (protocol == "BRAVANIACast")
         {
@@ -244,7 +244,7 @@ public partial class EncoderSettingsWindow : Window
             TxtUsername.ToolTip = "Icecast kullanıcı adı (Varsayılan: source)";
             TxtMountpoint.ToolTip = "Icecast yayın noktası (Örn: /live veya /stream)";
         }
-        else if (isV1)
+        else if (isShoutcastV1)
         {
             LblUsername.Text = "DJ Kullanıcı Adı:";
             TxtUsername.ToolTip = "sc_trans AutoDJ için DJ kullanıcı adı (örn: ornekdj). Standart Shoutcast 1 için boş bırakabilirsiniz.";
