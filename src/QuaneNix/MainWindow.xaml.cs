@@ -201,9 +201,8 @@ public partial class MainWindow : Window
         for (int i = 0; i < 4; i++)
         {
             var slot = _engine.Slots[i];
-            var dot = dots[i];
 
-            dot.Fill = slot.State switch
+            dots[i].Fill = slot.State switch
             {
                 EncoderConnectionState.Connected => new SolidColorBrush(Color.FromRgb(34, 197, 94)), // Yeşil
                 EncoderConnectionState.Connecting or EncoderConnectionState.Reconnecting => new SolidColorBrush(Color.FromRgb(245, 158, 11)), // Turuncu

@@ -226,8 +226,7 @@ public class RtukRecordConfig
             DayOfWeek.Sunday => 6,
             _ => 0
         };
-        int hourIdx = dt.Hour;
-        return WeeklySchedule[dayIdx][hourIdx];
+        return WeeklySchedule[dayIdx][dt.Hour];
     }
 
     public static string GetTurkishDayName(DayOfWeek dow)

@@ -40,7 +40,7 @@ namespace QuaneNix.Services
 
             // 1. Önce elimizdeki geçerli portu doğrudan sorgula
             var direct = await TryQueryPortAsync(host, targetPort, cfg);
-            if (direct.HasValue) return ((int?)direct.Value, currentDiscoveredPort);
+            if (direct.HasValue) return (direct.Value, currentDiscoveredPort);
 
             // 1.5. Port bilinmiyorsa SonicPanel üzerinden yayıncının (DJ) kullanıcı adıyla radyo portunu bul
             if (cfg.StatsPort <= 0 && currentDiscoveredPort <= 0 && !string.IsNullOrWhiteSpace(cfg.Username))
@@ -51,7 +51,7 @@ namespace QuaneNix.Services
                     var spRes = await TryQuerySonicPanelApiAsync(host, foundPort);
                     if (spRes.HasValue)
                     {
-                        return ((int?)spRes.Value, foundPort);
+                        return (spRes.Value, foundPort);
                     }
                 }
             }
@@ -66,7 +66,7 @@ namespace QuaneNix.Services
                 var res = await TryQueryPortAsync(host, candidatePort, cfg);
                 if (res.HasValue)
                 {
-                    return ((int?)res.Value, candidatePort);
+                    return (res.Value, candidatePort);
                 }
             }
 
@@ -157,8 +157,7 @@ namespace QuaneNix.Services
                     var batchTasks = new System.Collections.Generic.List<Task<int>>();
                     for (int p = startPort; p < startPort + 30; p += 2)
                     {
-                        int currentPort = p;
-                        batchTasks.Add(CheckSingleSonicPanelPortForDjAsync(host, currentPort, djUsername));
+                        batchTasks.Add(CheckSingleSonicPanelPortForDjAsync(host, p, djUsername));
                     }
 
                     var results = await Task.WhenAll(batchTasks);

@@ -337,8 +337,7 @@ public partial class EncoderSettingsWindow : Window
 
     private void BtnDisconnectNow_Click(object sender, RoutedEventArgs e)
     {
-        var slotInstance = _engine.Slots[_currentTabIndex];
-        slotInstance.Disconnect();
+        _engine.Slots[_currentTabIndex].Disconnect();
         UpdateLiveStatusUI();
     }
 
