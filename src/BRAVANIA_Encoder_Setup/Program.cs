@@ -171,7 +171,7 @@ namespace BRAVANIASetup
                         ExtractEntryNeverLocking(entry, destFile);
                     }
 
-                    // Masaüstü ve Başlat menüsü kısayollarını da sessiz kurulumda oluştur (v1.4)
+                    // Masaüstü ve Başlat menüsü kısayollarını da sessiz kurulumda oluştur
                     CreateAppShortcuts(targetDir, true, true);
                 }
                 else Environment.ExitCode = 1;

@@ -30,7 +30,7 @@ public sealed class BroadcastEngine : IDisposable
     private double _testTonePhase2;
     private double _testToneTime;
 
-    // Endpoint master seviyesini ölçerek yen?den oluşturma ihtiyacı (exception) duymadan dinamik olarak çalışmasını sağlar
+    // Endpoint master seviyesini ölçerek yeniden oluşturma ihtiyacı (exception) duymadan dinamik olarak çalışmasını sağlar
     private volatile float _recentLoopbackPeak;
     private int _sessionCheckCounter;
 
@@ -610,7 +610,7 @@ public sealed class BroadcastEngine : IDisposable
             int sr = _captureFormat?.SampleRate ?? 48000;
             int frames = sr / 40;
             int stereoLen = frames * 2;
-            // Donma yapan cihaz veri akışlarında zamanlayıcı ile canlı sessizlik/olmayan ses beslemesi (Encoder 0 Length Engellendi)
+            // Donma yapan cihaz veri akışlarında zamanlayıcı ile canlı sessizlik/olmayan ses beslemesi
             float[] fbuf = new float[stereoLen];
             ProcessAndDispatchAudio(fbuf, frames, sr);
         }

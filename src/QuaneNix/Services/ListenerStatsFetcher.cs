@@ -42,7 +42,7 @@ namespace QuaneNix.Services
             var direct = await TryQueryPortAsync(host, targetPort, cfg);
             if (direct.HasValue) return (direct.Value, currentDiscoveredPort);
 
-            // 1.5. Port bilinmiyorsa SonicPanel üzerinden yayıncının (DJ) kullanıcı adıyla radyo portunu bul
+            // 2. Port bilinmiyorsa SonicPanel üzerinden yayıncının (DJ) kullanıcı adıyla radyo portunu bul
             if (cfg.StatsPort <= 0 && currentDiscoveredPort <= 0 && !string.IsNullOrWhiteSpace(cfg.Username))
             {
                 int foundPort = await TryDiscoverSonicPanelRadioPortAsync(host, cfg.Username.Trim());
@@ -56,7 +56,7 @@ namespace QuaneNix.Services
                 }
             }
 
-            // 2. Eğer port saptanamadıysa veya SonicPanel üzerinden çekilemediyse komşu portları tara (-2, -1, 2)
+            // 3. Eğer port saptanamadıysa veya SonicPanel üzerinden çekilemediyse komşu portları tara (-2, -1, 2)
             int[] fallbackOffsets = { -2, -1, 2 };
             foreach (var offset in fallbackOffsets)
             {
