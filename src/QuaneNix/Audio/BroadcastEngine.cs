@@ -10,6 +10,7 @@ namespace QuaneNix.Audio;
 public sealed class BroadcastEngine : IDisposable
 {
     private readonly object _captureLock = new();
+    private readonly object _processLock = new();
     private readonly EqualizerDsp _dsp = new(44100);
     private readonly List<EncoderSlotInstance> _slots = new();
     private readonly RtukRecorderService _rtukRecorder;
@@ -20,6 +21,7 @@ public sealed class BroadcastEngine : IDisposable
     private IWaveIn? _waveCapture;
     private WasapiOut? _silentClockKeeper;
     private MMDevice? _activeLoopbackDevice;
+    private MMDevice? _activeInputDevice;
     private WaveFormat? _captureFormat;
 
     private float[] _workStereoBuffer = new float[32768];
@@ -230,13 +232,14 @@ public sealed class BroadcastEngine : IDisposable
                         ActiveCaptureStatus = "Mikrofon / Giriş cihazı bulunamadı!";
                         return;
                     }
+                    _activeInputDevice = device;
 
                     var capture = new WasapiCapture(device, false, 50);
                     _captureFormat = capture.WaveFormat;
                     capture.DataAvailable += OnWasapiDataAvailable;
                     capture.RecordingStopped += OnWasapiRecordingStopped;
-                    capture.StartRecording();
                     _waveCapture = capture;
+                    capture.StartRecording();
                     ActiveCaptureStatus = $"Giriş: {device.FriendlyName} ({_captureFormat.SampleRate} Hz)";
                 }
                 else
@@ -260,6 +263,7 @@ public sealed class BroadcastEngine : IDisposable
                     }
                     catch
                     {
+                        try { _silentClockKeeper?.Dispose(); } catch { }
                         _silentClockKeeper = null;
                     }
 
@@ -267,8 +271,8 @@ public sealed class BroadcastEngine : IDisposable
                     _captureFormat = capture.WaveFormat;
                     capture.DataAvailable += OnWasapiDataAvailable;
                     capture.RecordingStopped += OnWasapiRecordingStopped;
-                    capture.StartRecording();
                     _waveCapture = capture;
+                    capture.StartRecording();
                     ActiveCaptureStatus = $"Sistem Sesi: {device.FriendlyName} ({_captureFormat.SampleRate} Hz)";
                 }
 
@@ -308,6 +312,12 @@ public sealed class BroadcastEngine : IDisposable
         {
             try { _activeLoopbackDevice.Dispose(); } catch { }
             _activeLoopbackDevice = null;
+        }
+
+        if (_activeInputDevice != null)
+        {
+            try { _activeInputDevice.Dispose(); } catch { }
+            _activeInputDevice = null;
         }
     }
 
@@ -618,26 +628,30 @@ public sealed class BroadcastEngine : IDisposable
 
     private void ProcessAndDispatchAudio(float[] stereoBuffer, int frames, int sampleRate)
     {
-        _dsp.ProcessStereoInterleaved(stereoBuffer, frames * 2, out float peakL, out float peakR);
-
-        if (peakL >= _vuLeft) _vuLeft = peakL; else _vuLeft = Math.Max(0f, _vuLeft * 0.86f);
-        if (peakR >= _vuRight) _vuRight = peakR; else _vuRight = Math.Max(0f, _vuRight * 0.86f);
-
-        if (peakL >= _peakHoldLeft) _peakHoldLeft = peakL; else _peakHoldLeft = Math.Max(0f, _peakHoldLeft - 0.008f);
-        if (peakR >= _peakHoldRight) _peakHoldRight = peakR; else _peakHoldRight = Math.Max(0f, _peakHoldRight - 0.008f);
-
-        for (int i = 0; i < _slots.Count; i++)
+        // Yakalama iş parçacığı ve kalp atışı zamanlayıcısı sesi sırayla işler (DSP, VU metre, encoder ve RTÜK beslemesi)
+        lock (_processLock)
         {
-            var slot = _slots[i];
-            if (slot.State == EncoderConnectionState.Connected)
+            _dsp.ProcessStereoInterleaved(stereoBuffer, frames * 2, out float peakL, out float peakR);
+
+            if (peakL >= _vuLeft) _vuLeft = peakL; else _vuLeft = Math.Max(0f, _vuLeft * 0.86f);
+            if (peakR >= _vuRight) _vuRight = peakR; else _vuRight = Math.Max(0f, _vuRight * 0.86f);
+
+            if (peakL >= _peakHoldLeft) _peakHoldLeft = peakL; else _peakHoldLeft = Math.Max(0f, _peakHoldLeft - 0.008f);
+            if (peakR >= _peakHoldRight) _peakHoldRight = peakR; else _peakHoldRight = Math.Max(0f, _peakHoldRight - 0.008f);
+
+            for (int i = 0; i < _slots.Count; i++)
             {
-                slot.FeedAudio(stereoBuffer, frames, sampleRate);
+                var slot = _slots[i];
+                if (slot.State == EncoderConnectionState.Connected)
+                {
+                    slot.FeedAudio(stereoBuffer, frames, sampleRate);
+                }
             }
-        }
 
-        if (_rtukRecorder.IsRecording)
-        {
-            _rtukRecorder.FeedAudio(stereoBuffer, frames, sampleRate);
+            if (_rtukRecorder.IsRecording)
+            {
+                _rtukRecorder.FeedAudio(stereoBuffer, frames, sampleRate);
+            }
         }
     }
 
@@ -656,8 +670,9 @@ public sealed class BroadcastEngine : IDisposable
 
     public void Dispose()
     {
-        _maintenanceTimer.Dispose();
-        _silenceHeartbeatTimer.Dispose();
+        // Çalışmakta olan zamanlayıcı geri çağrılarının bitmesi beklenir; sonra slotlar, kayıt ve BASS kapatılır
+        _maintenanceTimer.DisposeAsync().AsTask().Wait();
+        _silenceHeartbeatTimer.DisposeAsync().AsTask().Wait();
         lock (_captureLock)
         {
             StopAudioCaptureInternal();
