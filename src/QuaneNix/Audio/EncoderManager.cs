@@ -158,11 +158,11 @@ public sealed class EncoderSlotInstance : IDisposable
             _streamRate = cfg.SampleRate;
             _streamChannels = channels;
             _resampler.Reset();
+            _lastFileTitle = "";
+            _tickCount = 0;
+            // Set under the lock, so a Disconnect that comes meanwhile sets its state after this one
+            SetState(EncoderConnectionState.Connected, $"Yayında: {host}:{cfg.Port} ({cfg.Codec} {bitrate} kbps)");
         }
-
-        _lastFileTitle = "";
-        _tickCount = 0;
-        SetState(EncoderConnectionState.Connected, $"Yayında: {host}:{cfg.Port} ({cfg.Codec} {bitrate} kbps)");
 
         if (cfg.MetadataMode != "TxtFile")
         {
@@ -198,7 +198,7 @@ public sealed class EncoderSlotInstance : IDisposable
     {
         if (State == EncoderConnectionState.Reconnecting)
         {
-            if (--_reconnectCountdown == 0)
+            if (Interlocked.Decrement(ref _reconnectCountdown) == 0)
             {
                 Task.Run(() => ConnectCore(true));
             }
