@@ -101,9 +101,10 @@ public sealed class ShoutcastV1Streamer : IDisposable
     {
         CleanupSocket();
 
+        TcpClient? client = null;
         try
         {
-            var client = new TcpClient
+            client = new TcpClient
             {
                 NoDelay = true,
                 SendTimeout = 5000,
@@ -164,6 +165,7 @@ public sealed class ShoutcastV1Streamer : IDisposable
         }
         catch
         {
+            client?.Close();
             CleanupSocket();
             return false;
         }
