@@ -39,15 +39,27 @@ public class AppConfigTests : IDisposable
     }
 
     [Fact]
-    public void BrokenConfigLoadsAsDefaults()
+    public void BrokenConfigLoadsAsDefaultsAndIsKeptAsABackup()
     {
-        File.WriteAllText(AppConfig.ConfigFilePath, "{ \"ThemeIndex\": 3, \"Encoders\": [ broken");
+        const string broken = "{ \"ThemeIndex\": 3, \"Encoders\": [ broken";
+        File.WriteAllText(AppConfig.ConfigFilePath, broken);
 
         var loaded = AppConfig.Load();
 
         Assert.Equal(0, loaded.ThemeIndex);
         Assert.Equal(4, loaded.Encoders.Count);
         Assert.Equal("Loopback", loaded.Audio.CaptureMode);
+
+        Assert.True(loaded.Save());
+        Assert.Equal(broken, File.ReadAllText(AppConfig.ConfigFilePath + ".bak"));
+    }
+
+    [Fact]
+    public void SaveSaysSoWhenTheFileCannotBeWritten()
+    {
+        Directory.CreateDirectory(AppConfig.ConfigFilePath);
+
+        Assert.False(new AppConfig().Save());
     }
 
     [Fact]

@@ -51,14 +51,18 @@ public class AppConfig
                 }
             }
         }
-        catch { }
+        catch
+        {
+            // Okunamayan ayar dosyası, varsayılanlarla yapılacak ilk kayıt üzerine yazmadan önce yedeklenir
+            try { File.Copy(ConfigFilePath, ConfigFilePath + ".bak", true); } catch { }
+        }
 
         var defaultCfg = new AppConfig();
         defaultCfg.EnsureValid();
         return defaultCfg;
     }
 
-    public void Save()
+    public bool Save()
     {
         try
         {
@@ -66,8 +70,9 @@ public class AppConfig
             var options = new JsonSerializerOptions { WriteIndented = true };
             string json = JsonSerializer.Serialize(this, options);
             File.WriteAllText(ConfigFilePath, json);
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
     public void EnsureValid()

@@ -392,7 +392,11 @@ public partial class EncoderSettingsWindow : Window
             _config.Encoders[i] = CloneSlot(_workingSlots[i]);
             _engine.ApplyEncoderSlotConfig(i + 1, _config.Encoders[i], _config.Encoders[i].Enabled);
         }
-        _config.Save();
+        if (!_config.Save())
+        {
+            MessageBox.Show(this, "Aktif kanallar yayına yönlendirildi, ancak ayarlar dosyaya kaydedilemedi:\n" + AppConfig.ConfigFilePath, "BRAVANIA ENCODER", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
 
         MessageBox.Show(this, "4 Encoder kanalının ayarları kaydedildi ve aktif kanallar yayına yönlendirildi.", "BRAVANIA ENCODER", MessageBoxButton.OK, MessageBoxImage.Information);
     }
