@@ -157,9 +157,9 @@ public partial class MainWindow : Window
 
     private void ChkLockPcVol_Changed(object sender, RoutedEventArgs e)
     {
-        if (_isInitializing) return;
         bool independent = ChkLockPcVol.IsChecked == true;
         TxtVolLabel.Text = independent ? "BAĞIMSIZ" : "NORMAL";
+        if (_isInitializing) return;
         _engine.SetEncoderVolume(Math.Round(SldEncoderVolume.Value), independent);
         _config.Save();
     }
