@@ -164,19 +164,15 @@ public class StreamingTests : IClassFixture<IcecastServer>
     [Fact]
     public void ShoutcastV1ServerThatNeverAnswersIsLeftWithItsConnectionClosed()
     {
-        var silentServer = new TcpListener(IPAddress.Loopback, 0);
+        using var silentServer = new TcpListener(IPAddress.Loopback, 0);
         silentServer.Start();
-        try
-        {
-            using var engine = StartEngine(s => { s.ServerType = "ShoutcastV1"; s.Port = ((IPEndPoint)silentServer.LocalEndpoint).Port; });
-            using var accepted = silentServer.AcceptTcpClient();
-            WaitForState(engine.Slots[0], EncoderConnectionState.Error);
+        using var engine = StartEngine(s => { s.ServerType = "ShoutcastV1"; s.Port = ((IPEndPoint)silentServer.LocalEndpoint).Port; });
+        using var accepted = silentServer.AcceptTcpClient();
+        WaitForState(engine.Slots[0], EncoderConnectionState.Error);
 
-            accepted.ReceiveTimeout = 5000;
-            var buffer = new byte[256];
-            while (accepted.GetStream().Read(buffer) > 0) { } // the password line, then the end of the connection
-        }
-        finally { silentServer.Stop(); }
+        accepted.ReceiveTimeout = 5000;
+        var buffer = new byte[256];
+        while (accepted.GetStream().Read(buffer) > 0) { } // the password line, then the end of the connection
     }
 
     [Fact]
